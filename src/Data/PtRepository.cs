@@ -8,6 +8,7 @@ public record PtPackage(long Id, long MemberId, string MemberCode, string Member
                         decimal Price, decimal Paid, DateTime Start, DateTime End, string? Notes)
 {
     public int Left => Math.Max(0, Sessions - Used);
+    public string Progress => $"{Used}/{Sessions}";
     /// <summary>
     /// Not clamped, so an overpayment gives a negative amount.
     /// </summary>

@@ -56,7 +56,7 @@ public partial class MembersPage : UserControl, IPage
         }
         List.ItemsSource = list;
         // The total counts all members; the second number counts only the filtered list.
-        CountText.Text = $"{Db.Stats().Total} مشترك مسجل — بيظهر {list.Count}";
+        CountText.Text = $"{Db.Stats().Members} مشترك مسجل — بيظهر {list.Count}";
     }
 
     /// <summary>
@@ -262,7 +262,7 @@ public partial class MembersPage : UserControl, IPage
     // حظر المشترك: محظور = مش بيدخل الباب لحد ما تفك الحظر.
     void UpdateBlockButton()
     {
-        bool blocked = _member is { Id: > 0 } && Db.MemberBlock(_member.Id).blocked;
+        bool blocked = _member is { Id: > 0 } && Db.MemberBlock(_member.Id).Blocked;
         BtnBlock.Content = blocked ? "فك الحظر" : "حظر";
         if (blocked) EditorTitle.Text = "⛔ محظور: " + _member!.Name;
     }
@@ -270,10 +270,10 @@ public partial class MembersPage : UserControl, IPage
     private void Block_Click(object s, RoutedEventArgs e)
     {
         if (_member is not { Id: > 0 }) return;
-        if (Db.MemberBlock(_member.Id).blocked)
+        if (Db.MemberBlock(_member.Id).Blocked)
         {
             if (!Ui.Confirm($"فك الحظر عن {_member.Name}؟")) return;
-            Db.SetMemberBlocked(_member.Id, false);
+            Db.SetMemberBlocked(_member.Id, false, null);
             EditorTitle.Text = "ملف: " + _member.Name;
         }
         else

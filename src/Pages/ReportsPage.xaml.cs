@@ -95,11 +95,11 @@ public partial class ReportsPage : UserControl, IPage
         // show a dash.
         KPeak.Text = peak.Count > 0 ? $"{peak.Count} ({peak.Day:dd/MM})" : "—";
         // Debt takes no range, unlike the other figures.
-        KDebt.Text = $"{Db.Stats().Debt:N0}";
+        KDebt.Text = $"{Db.Stats().Debts:N0}";
 
         // أنواع الاشتراكات في الفترة
         ByType.ItemsSource = Db.SubscriptionsByType(from, to)
-            .Select(x => new { x.Name, x.Cnt, x.Amount }).ToList();
+            .Select(x => new { Name = x.Type, Cnt = x.Count, Amount = x.Revenue }).ToList();
         // Sorting builds a new list, so _days keeps the order the charts and the export use.
         Days.ItemsSource = _days.OrderByDescending(d => d.Day).ToList();
 

@@ -99,7 +99,7 @@ public partial class TrainersPage : UserControl, IPage
         // Keep only the saved id, so that LoadTrainers reselects the trainer just saved. A new
         // trainer starts with id 0 and gets its real id here. The other fields are placeholders
         // and are replaced when the selection changes.
-        _trainer = new Trainer(id, "", "", null, 0, 0, true);
+        _trainer = new Trainer(id, "", "", null, 0, 0, true, null);
         LoadTrainers();
         Ui.Info("تم حفظ المدرب ✔");
     }
@@ -129,7 +129,7 @@ public partial class TrainersPage : UserControl, IPage
         var to = PEnd.SelectedDate ?? from.AddMonths(1);
         // Reversed dates are swapped rather than rejected.
         if (to < from) (from, to) = (to, from);
-        Db.AddPackage(_pkgMember.Id, _trainer.Id, sess, price, paid, from, to);
+        Db.AddPackage(_pkgMember.Id, _trainer.Id, sess, price, paid, from, to, null);
         LoadPackages();
         Ui.Info($"تم إضافة الباقة ✔\n{_pkgMember.Name} مع {_trainer.Name}: {sess} حصة{(price > paid ? $"\nمتبقي {price - paid:N0} جنيه" : "")}");
         PCode.Clear(); PMember.Clear(); PPaid.Text = "0";

@@ -1,8 +1,5 @@
 using ValtaLin.Data;
 using ValtaLin.Services;
-using System.Windows;
-using System.Windows.Controls;
-using ZXing;
 
 namespace ValtaLin.Services;
 

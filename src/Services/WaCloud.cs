@@ -13,13 +13,8 @@ namespace ValtaLin.Services;
 /// </summary>
 public static class WaCloud
 {
-    /// <summary>
-    /// The base address ends with a slash, so the relative path "{PhoneId}/messages" is added after
-    /// the version segment instead of replacing it.
-    /// </summary>
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://graph.facebook.com/v21.0/"),
         Timeout = TimeSpan.FromSeconds(30),
     };
 
@@ -31,6 +26,11 @@ public static class WaCloud
     public static string PhoneId => Db.Setting("waApiPhoneId", "");
     public static string Template => Db.Setting("waApiTemplate", "");
     public static string Lang => Db.Setting("waApiLang", "ar");
+    /// <summary>
+    /// The address ends with a slash, so the relative path "{PhoneId}/messages" is added after
+    /// the version segment instead of replacing it.
+    /// </summary>
+    public static string ApiUrl => Db.Setting("waApiUrl", "https://graph.facebook.com/v21.0/");
     /// <summary>
     /// Only lengths are checked here; whether the token and phone ID actually work is decided by
     /// the API.
@@ -68,7 +68,7 @@ public static class WaCloud
             }
             : new { messaging_product = "whatsapp", to, type = "text", text = new { preview_url = false, body = text } };
 
-        using var req = new HttpRequestMessage(HttpMethod.Post, $"{PhoneId}/messages")
+        using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(ApiUrl), $"{PhoneId}/messages"))
         {
             Content = JsonContent.Create(body),
         };
