@@ -57,7 +57,12 @@ public class TextBox : System.Windows.Controls.TextBox
     public TextBox()
     {
         TextChanged += (_, _) => ShowPlaceholder();
-        Loaded += (_, _) => { System.Windows.Documents.AdornerLayer.GetAdornerLayer(this)?.Add(new Hint(this) { IsHitTestVisible = false }); ShowPlaceholder(); };
+        Loaded += (_, _) =>
+        {
+            // Loaded comes again each time a cached page is shown, so the hint is added once.
+            if (System.Windows.Documents.AdornerLayer.GetAdornerLayer(this) is { } layer && layer.GetAdorners(this) is null)
+                layer.Add(new Hint(this) { IsHitTestVisible = false });
+        };
     }
 
     void ShowPlaceholder() => System.Windows.Documents.AdornerLayer.GetAdornerLayer(this)?.Update(this);
