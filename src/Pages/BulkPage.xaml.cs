@@ -34,12 +34,13 @@ public partial class BulkPage : UserControl, IPage
         var ct = _cts.Token;
         int sent = 0, failed = 0;
         string? lastError = null;
+        var rows = _rows;
         try
         {
-            foreach (var r in _rows.ToList())
+            foreach (var r in rows)
             {
                 if (WhatsApp.SentToday() >= WhatsApp.DailyLimit) { Progress.Text = $"وصلت للحد اليومي ({WhatsApp.DailyLimit} رسالة) — كمّل بكره"; return; }
-                Progress.Text = $"بيتبعت لـ {r.Name} — اتبعت {sent} من {_rows.Count}" + (lastError != null ? $"\nآخر غلطة: {lastError}" : "");
+                Progress.Text = $"بيتبعت لـ {r.Name} — اتبعت {sent} من {rows.Count}" + (lastError != null ? $"\nآخر غلطة: {lastError}" : "");
                 var text = WhatsApp.Fill(message, r);
                 // Without the Cloud API each chat opens in WhatsApp and the person presses send.
                 var err = WaCloud.Configured ? await WaCloud.SendAsync(r.Phone, text, ct)
