@@ -322,6 +322,8 @@ private static MeshGeometry3D Prism(double r, double length, int sides, double x
 
         host.MouseLeftButtonDown += (_, e) =>
         {
+            // Handled so a window's drag handler doesn't move the window instead.
+            e.Handled = true;
             // إيقاف الخمول مع تثبيت الزاوية الظاهرة حالياً.
             double angle = spin.Angle;
             // Removing the animation drops Angle back to its base value, so the angle read just

@@ -22,6 +22,8 @@ public partial class LoginWindow : Wpf.Ui.Controls.FluentWindow
 
     private void License_Click(object s, MouseButtonEventArgs e)
     {
+        // Handled first so the window's Drag never sees this press.
+        e.Handled = true;
         if (License.Licensed) return;
         new LicenseWindow(false) { Owner = this }.ShowDialog();
         // Re-read after the dialog closes, since activation may have changed the status.

@@ -17,6 +17,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// </summary>
     private readonly Dictionary<string, UserControl> _pages = new();
     private object? _pendingArg;
+    private bool _loggingOut;
 
     public MainWindow()
     {
@@ -46,9 +47,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         };
         Closed += (_, _) =>
         {
-            // Shuts the app down only while this is still the application's main window. Logout
-            // clears that first, so closing for logout leaves the app running.
-            if (System.Windows.Application.Current.MainWindow == this)
+            // Closing ends the app; only a logout leaves it running to show the login window.
+            if (!_loggingOut)
                 System.Windows.Application.Current.Shutdown();
         };
     }
@@ -200,7 +200,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void Logout_Click(object s, RoutedEventArgs e)
     {
         if (!Ui.Confirm("خروج المستخدم الحالي؟")) return;
-        // Cleared before Close so the Closed handler does not shut the application down.
+        // Set before Close so the Closed handler does not shut the application down.
+        _loggingOut = true;
         System.Windows.Application.Current.MainWindow = null;
         Close();
         ((App)System.Windows.Application.Current).ShowLogin();
