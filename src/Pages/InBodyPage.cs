@@ -36,6 +36,8 @@ public partial class InBodyPage : UserControl, IPage
     {
         _member = Db.GetMemberByCode(Code.Text);
         MemberName.Text = _member?.Name ?? "الكود مش موجود";
+        // Cleared so Load fills this member's height, not the previous one's.
+        H.Clear();
         Load();
     }
 

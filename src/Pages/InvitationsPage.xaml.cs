@@ -80,6 +80,8 @@ public partial class InvitationsPage : UserControl, IPage
     /// <summary>تسجيل دعوة/زيارة</summary>
     private void Add_Click(object s, RoutedEventArgs e)
     {
+        // Read before the re-check, which resets a visitor's fee to the default.
+        var fee = Ui.Num(Fee.Text);
         // Re-checks so that _member matches the code box at the moment of saving.
         CheckMember();
         if (Guest.Text.Trim().Length == 0) { Ui.Info("اكتب اسم الضيف"); return; }
@@ -93,7 +95,7 @@ public partial class InvitationsPage : UserControl, IPage
         if (_member is null)
         {
             // زيارة يومية بالأجرة
-            Db.AddVisitor(Guest.Text.Trim(), GuestPhone.Text.Trim(), Ui.Num(Fee.Text));
+            Db.AddVisitor(Guest.Text.Trim(), GuestPhone.Text.Trim(), fee);
         }
         else
         {

@@ -218,7 +218,9 @@ public partial class MembersPage : UserControl, IPage
     bool _syncingDates;
     private void Subs_SelectionChanged(object s, SelectionChangedEventArgs e)
     {
-        if (Subs.SelectedItem is not Subscription sub) return;
+        // A reload or deletion drops the selection; the form then leaves edit mode so old values
+        // are never saved back.
+        if (Subs.SelectedItem is not Subscription sub) { if (_editingSubId > 0) ResetSubForm(); return; }
         // The guard also covers the SType change. That change reaches SuggestPlan, which would
         // otherwise replace the stored end, price and invites with plan defaults.
         _syncingDates = true;
@@ -375,7 +377,8 @@ public partial class MembersPage : UserControl, IPage
         if (p.Name == null) return;
         // The end is inclusive: a one-month plan starting on the 1st ends on the last day of that
         // month.
-        SEnd.SelectedDate = start.AddMonths(p.Months).AddDays(-1);
+        // Guarded so SEnd_Changed doesn't move the start back when the end month is shorter.
+        _syncingDates = true; SEnd.SelectedDate = start.AddMonths(p.Months).AddDays(-1); _syncingDates = false;
         SSessions.Text = p.Sessions.ToString();
         // السعر والدعوات من الإعدادات حسب الباقة لو متضبوطين
         SPrice.Text = Db.Setting("price:" + name, "0");

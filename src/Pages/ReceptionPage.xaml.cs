@@ -77,6 +77,7 @@ public partial class ReceptionPage : UserControl, IPage
         {
             Show(m, m.Name, m.Code, "⛔ دخول مرفوض",
                 $"العضو محظور{(string.IsNullOrWhiteSpace(reason) ? "" : "\nالسبب: " + reason)}", "Red");
+            ShowPt(null);
             System.Media.SystemSounds.Hand.Play();
             return;
         }
