@@ -112,6 +112,8 @@ public static class Ui
             // OnLoad reads the whole file during EndInit, so the file isn't held open afterwards.
             // Freeze makes the image usable across threads.
             img.CacheOption = BitmapCacheOption.OnLoad;
+            // A new logo is copied over the same file, so the cached bitmap for that address is skipped.
+            img.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
             // Only the width is fixed, so height keeps the aspect ratio: 1800×1200 at 360 decodes
             // to 360×240.
             img.DecodePixelWidth = decodeWidth;

@@ -45,7 +45,7 @@ public static class DemoSeeder
 
             var birth = today.AddYears(-rnd.Next(17, 45)).AddDays(-rnd.Next(365));
             // The first two members have their birthday today, aged 26 and 27.
-            if (i <= 2) birth = new DateTime(today.Year - 25 - i, today.Month, today.Day);
+            if (i <= 2) birth = today.AddYears(-25 - i);
 
             var memberId = Db.SaveMember(new Member(0, i.ToString(), name + " " + Last[rnd.Next(Last.Length)], phone, female ? "أنثى" : "ذكر",
                 birth.ToString("yyyy-MM-dd"), null, null));

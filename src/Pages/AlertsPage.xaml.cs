@@ -25,6 +25,9 @@ public partial class AlertsPage : UserControl, IPage
             4 => Db.DebtsByMember(),
             _ => Db.ExpiryAlerts(int.Parse(Db.Setting("alertDays", "3")), 7),
         };
+        // The absent and birthday lists leave Remaining at 0, and only the absent list fills Absent.
+        RemainingColumn.Visibility = Kind.SelectedIndex is 2 or 3 ? Visibility.Collapsed : Visibility.Visible;
+        AbsentColumn.Visibility = Kind.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
         Grid.ItemsSource = rows;
         CountText.Text = $"{rows.Count} مشترك";
     }

@@ -89,7 +89,7 @@ public partial class MealPage : UserControl, IPage
         // Order must match the PGoal items, since the selected index picks from this array.
         var goals = new[] { Goal.Lose, Goal.Maintain, Goal.Gain, Goal.Cut };
         var tier = T0.IsChecked == true ? Tier.Economy : (T2.IsChecked == true ? Tier.Premium : Tier.Medium);
-        var act = double.Parse((string)((ComboBoxItem)PActivity.SelectedItem).Tag);
+        var act = double.Parse((string)((ComboBoxItem)PActivity.SelectedItem).Tag, System.Globalization.CultureInfo.InvariantCulture);
         var goal = goals[PGoal.SelectedIndex];
         var name = PName.Text.Trim().Length > 0 ? PName.Text.Trim() : "المشترك";
 
