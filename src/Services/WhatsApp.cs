@@ -113,7 +113,7 @@ public static class WhatsApp
         .Replace("{الاسم_كامل}", r.Name)
         .Replace("{الكود}", r.Code)
         .Replace("{الأيام}", r.End.Year > 2001 ? Math.Max(0, r.DaysLeft).ToString() : "-")
-        .Replace("{الانتهاء}", r.End.Year > 2001 ? r.End.ToString("yyyy/MM/dd") : "-")
+        .Replace("{الانتهاء}", r.EndText)
         .Replace("{المديونية}", r.Remaining.ToString("N0"))
         .Replace("{الجيم}", Db.Setting("gymName", "VALTALIN"));
 
