@@ -264,14 +264,15 @@ public static class Db
     }
 
     /// <summary>
-    /// Paid never goes above Price. With Price 500 and Paid 400, paying 150 stores 500. The payment
-    /// row is built from the subscription row, so an unknown subId logs nothing.
+    /// Paid never goes above Price, and the payment is logged first so it records only what Paid
+    /// takes: with Price 500 and Paid 400, paying 150 stores 500 and logs 100. The payment row is
+    /// built from the subscription row, so an unknown subId logs nothing.
     /// </summary>
     public static void PayDebt(long subId, decimal amount)
     {
         using var c = Open();
+        Exec(c, "INSERT INTO Payments(MemberId,SubscriptionId,Amount,Kind,UserName) SELECT MemberId,Id,MIN($a,Price-Paid),'سداد مديونية',$u FROM Subscriptions WHERE Id=$id", ("$a", (double)amount), ("$id", subId), ("$u", Services.Auth.UserName));
         Exec(c, "UPDATE Subscriptions SET Paid=MIN(Price,Paid+$a) WHERE Id=$id", ("$a", (double)amount), ("$id", subId));
-        Exec(c, "INSERT INTO Payments(MemberId,SubscriptionId,Amount,Kind,UserName) SELECT MemberId,Id,$a,'سداد مديونية',$u FROM Subscriptions WHERE Id=$id", ("$a", (double)amount), ("$id", subId), ("$u", Services.Auth.UserName));
     }
 
     /// <summary>
@@ -310,7 +311,8 @@ public static class Db
         if (open is long id)
         {
             Exec(c, "UPDATE Attendance SET CheckOut=$t WHERE Id=$id", ("$t", DT(now)), ("$id", id));
-            return (false, new AttendanceRow(id, m.Id, m.Code, m.Name, now, now));
+            var checkIn = DateTime.Parse((string)Scalar("SELECT CheckIn FROM Attendance WHERE Id=$id", ("$id", id))!);
+            return (false, new AttendanceRow(id, m.Id, m.Code, m.Name, checkIn, now));
         }
         Exec(c, "INSERT INTO Attendance(MemberId,CheckIn) VALUES($m,$t)", ("$m", m.Id), ("$t", DT(now)));
         return (true, new AttendanceRow(0, m.Id, m.Code, m.Name, now, null));
@@ -914,9 +916,10 @@ public static class Db
     public static void PayPackage(long packageId, decimal amount)
     {
         using var c = Open();
-        Exec(c, "UPDATE PtPackages SET Paid=MIN(Price,Paid+$a) WHERE Id=$id", ("$a", (double)amount), ("$id", packageId));
-        Exec(c, "INSERT INTO Payments(MemberId,Amount,Kind,UserName) SELECT MemberId,$a,'تدريب خاص - سداد',$u FROM PtPackages WHERE Id=$id",
+        // Logged before the update, as in PayDebt, so only what Paid takes is logged.
+        Exec(c, "INSERT INTO Payments(MemberId,Amount,Kind,UserName) SELECT MemberId,MIN($a,Price-Paid),'تدريب خاص - سداد',$u FROM PtPackages WHERE Id=$id",
             ("$a", (double)amount), ("$id", packageId), ("$u", Services.Auth.UserName));
+        Exec(c, "UPDATE PtPackages SET Paid=MIN(Price,Paid+$a) WHERE Id=$id", ("$a", (double)amount), ("$id", packageId));
     }
 
     public static void DeletePackage(long id) => Run("DELETE FROM PtPackages WHERE Id=$id", ("$id", id));
@@ -1010,7 +1013,7 @@ public static class Db
     {
         Run("UPDATE Payments SET CreatedAt=(SELECT StartDate||' 12:00:00' FROM Subscriptions s WHERE s.Id=Payments.SubscriptionId) WHERE SubscriptionId IS NOT NULL");
         Run("UPDATE Subscriptions SET CreatedAt=StartDate||' 12:00:00'");
-        Run("UPDATE Members SET CreatedAt=COALESCE((SELECT MIN(StartDate) FROM Subscriptions s WHERE s.MemberId=Members.Id),CreatedAt)||' 10:00:00'");
+        Run("UPDATE Members SET CreatedAt=COALESCE((SELECT MIN(StartDate)||' 10:00:00' FROM Subscriptions s WHERE s.MemberId=Members.Id),CreatedAt)");
         Run("UPDATE PtPackages SET CreatedAt=StartDate||' 12:00:00'");
     }
     /// <summary>

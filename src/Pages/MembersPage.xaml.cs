@@ -397,7 +397,7 @@ public partial class MembersPage : UserControl, IPage
         if (SStart.SelectedDate == null) SStart.SelectedDate = DateTime.Today;
         if (SEnd.SelectedDate == null) SuggestPlan();   // لو لسه ما فيش تواريخ، اقترحها من الباقة
         if (SEnd.SelectedDate is { } en0 && SStart.SelectedDate is { } st0 && en0 < st0)
-        { (SStart.SelectedDate, SEnd.SelectedDate) = (SEnd.SelectedDate, SStart.SelectedDate); } // من-إلى معكوسين → نصححهم
+        { _syncingDates = true; (SStart.SelectedDate, SEnd.SelectedDate) = (SEnd.SelectedDate, SStart.SelectedDate); _syncingDates = false; } // من-إلى معكوسين → نصححهم
         var start = SStart.SelectedDate!.Value;
         var end = SEnd.SelectedDate!.Value;
         var price = Ui.Num(SPrice.Text);

@@ -17,6 +17,7 @@ public class CameraWindow : Window
     private readonly ComboBox _devices = new() { MinWidth = 260, Margin = new Thickness(4) };
     private readonly TextBlock _status = new() { Margin = new Thickness(8), Foreground = Brushes.White };
     private CaptureDevice? _device;
+    private int _stops;
     private byte[]? _last;
     private readonly string _target;
 
@@ -65,6 +66,8 @@ public class CameraWindow : Window
 
     private async Task StartAsync()
     {
+        // Counted with this start's own stop, so any later stop marks this start as stale.
+        var stops = _stops + 1;
         // The previous device is stopped first, so only one camera is ever open when switching.
         await StopAsync();
         if (_devices.SelectedItem is not ComboBoxItem { Tag: CaptureDeviceDescriptor desc }) return;
@@ -76,7 +79,7 @@ public class CameraWindow : Window
         _status.Text = $"{ch.Width}×{ch.Height}";
         try
         {
-            _device = await desc.OpenAsync(ch, scope =>
+            var device = await desc.OpenAsync(ch, scope =>
             {
                 // The frame is copied so the bytes outlive the callback's buffer.
                 var bytes = scope.Buffer.CopyImage();
@@ -85,6 +88,10 @@ public class CameraWindow : Window
                 // dispatcher.
                 Dispatcher.BeginInvoke(() => _preview.Source = Decode(bytes));
             });
+            // A close or another selection while opening has already stopped this start, so the
+            // device it opened is released instead of kept.
+            if (stops != _stops) { device.Dispose(); return; }
+            _device = device;
             await _device.StartAsync();
         }
         catch (Exception ex) { _status.Text = "الكاميرا مش شغالة: " + ex.Message; }
@@ -92,10 +99,12 @@ public class CameraWindow : Window
 
     private async Task StopAsync()
     {
+        _stops++;
         if (_device is null) return;
-        // Stop errors are ignored so closing or switching never throws, and the field is cleared
-        // either way.
-        try { await _device.StopAsync(); _device.Dispose(); } catch { }
+        // Stop errors are ignored so closing or switching never throws; the device is disposed and
+        // the field cleared either way.
+        try { await _device.StopAsync(); } catch { }
+        try { _device.Dispose(); } catch { }
         _device = null;
     }
 

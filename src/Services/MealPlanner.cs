@@ -338,7 +338,9 @@ public static class MealPlanner
                 psi.Environment["OLLAMA_KEEP_ALIVE"] = "10m";
                 psi.WorkingDirectory = Path.GetDirectoryName(PortableExe)!;
             }
-            _server = Process.Start(psi); // keep the handle so we can stop it on exit
+            // A server from an earlier call that is still coming up is waited for again, not
+            // started twice over the handle StopServer needs.
+            if (_server is not { HasExited: false }) _server = Process.Start(psi); // keep the handle so we can stop it on exit
         }
         catch { return false; }
         // Waits at most 20 × 750 ms = 15 s. On timeout the started process is left running until
