@@ -311,7 +311,8 @@ public static class Db
         if (open is long id)
         {
             Exec(c, "UPDATE Attendance SET CheckOut=$t WHERE Id=$id", ("$t", DT(now)), ("$id", id));
-            var checkIn = DateTime.Parse((string)Scalar("SELECT CheckIn FROM Attendance WHERE Id=$id", ("$id", id))!);
+            cmd.CommandText = "SELECT CheckIn FROM Attendance WHERE Id=$id"; cmd.Parameters.AddWithValue("$id", id);
+            var checkIn = DateTime.Parse((string)cmd.ExecuteScalar()!);
             return (false, new AttendanceRow(id, m.Id, m.Code, m.Name, checkIn, now));
         }
         Exec(c, "INSERT INTO Attendance(MemberId,CheckIn) VALUES($m,$t)", ("$m", m.Id), ("$t", DT(now)));
