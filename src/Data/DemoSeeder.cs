@@ -58,18 +58,18 @@ public static class DemoSeeder
             // Plan shares are 50% one month, 20% three months, 20% six months and 10% one year.
             var (type, months) = rnd.Next(10) switch { < 5 => ("شهر", 1), < 7 => ("3 شهور", 3), < 9 => ("6 شهور", 6), _ => ("سنة", 12) };
 
-            DateTime start;
-            if (scenario < 60) start = today.AddDays(rnd.Next(4, months * 30));            // نشط — متبقي أيام كتير
-            else if (scenario < 72) start = today.AddDays(rnd.Next(0, 4));                  // مشارف — لسه بدأ/على وشك ينتهي
-            else if (scenario < 85) start = today.AddDays(-rnd.Next(1, 8));                 // متأخر شوية — ينفع يجدد/يسترجع
-            else start = today.AddDays(-rnd.Next(15, 90));                                  // منتهي من فترة
+            DateTime end;
+            if (scenario < 60) end = today.AddDays(rnd.Next(4, months * 30));            // نشط — متبقي أيام كتير
+            else if (scenario < 72) end = today.AddDays(rnd.Next(0, 4));                  // مشارف — لسه بدأ/على وشك ينتهي
+            else if (scenario < 85) end = today.AddDays(-rnd.Next(1, 8));                 // متأخر شوية — ينفع يجدد/يسترجع
+            else end = today.AddDays(-rnd.Next(15, 90));                                  // منتهي من فترة
 
-            var end = start.AddDays(1).AddMonths(-months);
+            var start = end.AddDays(1).AddMonths(-months);
             decimal price = decimal.Parse(Db.Setting($"price:{type}", "450"));
             // About one in five subscriptions is part-paid. For example, price 1200 × 0.60 = 720,
             // and 720/50 = 14.4 rounds to 14, so 700 is paid.
             decimal paid = rnd.Next(100) < 20 ? Math.Round(price * (rnd.Next(40, 90) / 100m) / 50) * 50 : price; // 20% باقي حساب
-            Db.AddSubscription(new Subscription(0, memberId, type, 0, end, start, price, paid,
+            Db.AddSubscription(new Subscription(0, memberId, type, 0, start, end, price, paid,
                 rnd.Next(4) == 0 ? "كابتن وليد" : null, 0, int.Parse(Db.Setting($"invites:{type}", "2"))));
         }
 
@@ -101,9 +101,9 @@ public static class DemoSeeder
         }
 
         // ===== منتجات + مبيعات =====
-        foreach (var (nm, buy, sell, stock) in new[] { ("مية 600 مل", 10m, 6m, 120), ("واي بروتين سكوب", 60m, 35m, 40), ("بروتين بار", 45m, 28m, 3),
-                                                       ("مشروب طاقة", 35m, 22m, 30), ("كرياتين سكوب", 25m, 12m, 50), ("فوطة جيم", 120m, 70m, 15) })
-            Db.SaveProduct(new Product(0, nm, buy, sell, stock));
+        foreach (var (nm, price, cost, stock) in new[] { ("مية 600 مل", 10m, 6m, 120), ("واي بروتين سكوب", 60m, 35m, 40), ("بروتين بار", 45m, 28m, 3),
+                                                         ("مشروب طاقة", 35m, 22m, 30), ("كرياتين سكوب", 25m, 12m, 50), ("فوطة جيم", 120m, 70m, 15) })
+            Db.SaveProduct(new Product(0, nm, price, cost, stock));
         var prods = Db.Products();
         // This covers 31 days, with 3 to 11 sales a day and a quantity of 1 or 2 each, because
         // Next's upper bound is exclusive.
