@@ -85,19 +85,19 @@ public partial class App : Application
         var log = new System.Text.StringBuilder();
         try
         {
-            var login0 = new LoginWindow { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowActivated = false, ShowInTaskbar = false };
-            login0.Show();
+            var login = new LoginWindow { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowActivated = false, ShowInTaskbar = false };
+            login.Show();
             // Fixed waits give pages time to load and bind before each screenshot.
             await Task.Delay(1500);
-            Shot(login0, "00_login", dir);
-            login0.Close();
+            Shot(login, "00_login", dir);
+            login.Close();
             log.AppendLine("login: ok");
             log.AppendLine($"license: {License.StatusText} (machine {License.MachineCode})");
             // First throws when no superadmin exists, which ends the run with a FATAL line.
             Auth.Current = Db.Users().First(u => u.Role == "superadmin");
-            var sw = new MainWindow { WindowState = WindowState.Normal, Width = 1440, Height = 860, Left = -20000, Top = -20000, ShowActivated = false, ShowInTaskbar = false };
-            MainWindow = sw;
-            sw.Show();
+            var main = new MainWindow { WindowState = WindowState.Normal, Width = 1440, Height = 860, Left = -20000, Top = -20000, ShowActivated = false, ShowInTaskbar = false };
+            MainWindow = main;
+            main.Show();
             await Task.Delay(1000);
             string[] pages = { "reception", "members", "trainers", "alerts", "bulk", "invites", "inbody", "meal", "sales", "debts", "expenses", "reports", "settings", "sessions" };
             for (int i = 0; i < pages.Length; i++)
@@ -105,9 +105,9 @@ public partial class App : Application
                 // A failing page is logged and the loop moves on to the remaining pages.
                 try
                 {
-                    sw.Go(pages[i]);
+                    main.Go(pages[i]);
                     await Task.Delay(1500);
-                    Shot(sw, $"{i + 1:00}_{pages[i]}", dir);
+                    Shot(main, $"{i + 1:00}_{pages[i]}", dir);
                     log.AppendLine($"{pages[i]}: ok");
                 }
                 catch (Exception ex) { log.AppendLine($"{pages[i]}: FAIL {ex}"); }
@@ -117,9 +117,9 @@ public partial class App : Application
             {
                 string code = Db.NextCode();
                 Db.SaveMember(new Member(0, code, "probe", "01000000000", "ذكر", null, null, null));
-                sw.Go("members", Db.GetMemberByCode(code));
+                main.Go("members", Db.GetMemberByCode(code));
                 await Task.Delay(800);
-                var page = (FrameworkElement)((System.Windows.Controls.ContentControl)sw.FindName("Host")).Content;
+                var page = (FrameworkElement)((System.Windows.Controls.ContentControl)main.FindName("Host")).Content;
                 var st = (System.Windows.Controls.DatePicker)page.FindName("SStart");
                 var se = (System.Windows.Controls.DatePicker)page.FindName("SEnd");
                 log.AppendLine($"probe dates: start={st.SelectedDate:yyyy-MM-dd} text='{st.Text}' end={se.SelectedDate:yyyy-MM-dd} text='{se.Text}'");
@@ -136,7 +136,7 @@ public partial class App : Application
                 var probe = Db.GetMemberByCode(code);
                 var subsA = Db.GetSubscriptions(probe.Id);
                 log.AppendLine($"probe add: subs={subsA.Count} end={subsA.FirstOrDefault()?.End:yyyy-MM-dd} inAlerts={Db.ExpiryAlerts(3, 7).Any(a => a.MemberId == probe.Id)} dialogs=[{string.Join(" | ", Ui.AutoAnswer)}]");
-                Shot(sw, "99_member_after_add", dir);
+                Shot(main, "99_member_after_add", dir);
                 // نختار الاشتراك الأول في الجدول ونعدّل — نتأكد إن الفترة والمبلغ اتحفظوا والمتبقي يطابق المدفوع
                 ((System.Windows.Controls.DataGrid)page.FindName("Subs")).SelectedIndex = 0;
                 await Task.Delay(300);

@@ -83,15 +83,15 @@ public partial class ReceptionPage : UserControl, IPage
         }
 
         var sub = Db.GetSubscriptions(m.Id).FirstOrDefault();
-        string icon, color;
+        string status, color;
         var access = true;
         if (sub == null)
         {
-            icon = "مفيش اشتراك مسجل"; color = "Red"; access = false;
+            status = "مفيش اشتراك مسجل"; color = "Red"; access = false;
         }
         else if (sub.DaysLeft < 0)
         {
-            icon = $"الاشتراك خلص من {-sub.DaysLeft} يوم ({sub.End:yyyy/MM/dd})"; color = "Red"; access = false;
+            status = $"الاشتراك خلص من {-sub.DaysLeft} يوم ({sub.End:yyyy/MM/dd})"; color = "Red"; access = false;
         }
         else
         {
@@ -102,16 +102,16 @@ public partial class ReceptionPage : UserControl, IPage
             int? left = sub.Sessions > 0 ? sub.Sessions - used : null;
             if (left is <= 0)
             {
-                icon = $"الحصص خلصت ({sub.Sessions} حصة)"; color = "Red"; access = false;
+                status = $"الحصص خلصت ({sub.Sessions} حصة)"; color = "Red"; access = false;
             }
             else
             {
-                icon = $"{sub.Type} — متبقي {sub.DaysLeft} يوم" + (left != null ? $" و {left} حصة" : "");
+                status = $"{sub.Type} — متبقي {sub.DaysLeft} يوم" + (left != null ? $" و {left} حصة" : "");
                 // Amber when 3 or fewer days or 2 or fewer sessions remain, for example left = 2
                 // above.
                 color = sub.DaysLeft <= 3 || (left != null && left <= 2) ? "Amber" : "Green";
             }
-            if (sub.Remaining > 0) icon += $"\nعليه مديونية {sub.Remaining:N0} جنيه";
+            if (sub.Remaining > 0) status += $"\nعليه مديونية {sub.Remaining:N0} جنيه";
         }
 
         // Entry or exit is recorded even without a valid subscription. Only a blocked or unknown
@@ -120,7 +120,7 @@ public partial class ReceptionPage : UserControl, IPage
         var action = entered ? $"تسجيل دخول  {row.CheckIn:hh:mm tt}" : $"تسجيل خروج  {DateTime.Now:hh:mm tt}";
         // The warning is added only on entry, not on exit.
         if (!access && entered) action += "  —  ⚠ راجع الاشتراك";
-        Show(m, m.Name, m.Code, action, icon, color);
+        Show(m, m.Name, m.Code, action, status, color);
         ShowPt(m);
         if (color == "Red") System.Media.SystemSounds.Hand.Play();
         else System.Media.SystemSounds.Asterisk.Play();

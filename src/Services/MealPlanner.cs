@@ -79,10 +79,10 @@ public static class MealPlanner
         double carb = Math.Max(50, (kcal - protein * 4 - fat * 9) / 4);
         // fat must at least cover the fattiest food the week will ever eat, otherwise
         // the whole-week totals drop below goal on any fat-dense menu (e.g. steak)
-        var mm0 = Menus[tier];
+        var menu = Menus[tier];
         // Fat carried by each main-day protein food at its target grams. The per-100 g factors
         // cancel, so this is protein × share × F / P.
-        double fatNeed = Day.Sum(d => protein * d.Share / mm0.P[d.Pi].P * mm0.P[d.Pi].F);
+        double fatNeed = Day.Sum(d => protein * d.Share / menu.P[d.Pi].P * menu.P[d.Pi].F);
         if (fatNeed > fat) fat = fatNeed;
         // Carbs are recomputed after fat may have been raised. The 50 g floor means the targets
         // can add up to more than kcal when protein and fat already fill it.
@@ -206,35 +206,35 @@ public static class MealPlanner
         // no carb grams exist the factor is 1.
         for (int n = 0; n < cG.Length; n++) cG[n] *= carbRoom;
 
-        var picks = new List<string>();
+        var lines = new List<string>();
         var summary = new List<string>();
-        double d1 = 0, d1p = 0, d1c = 0, d1f = 0;
+        double dayKcal = 0, dayP = 0, dayC = 0, dayF = 0;
         for (int n = 0; n < slots.Length; n++)
         {
             var (meal, _, pr, cb) = slots[n];
             // Totals are taken after carb scaling, so they describe the portions actually printed.
-            d1 += (pG[n] * pr.Kcal + cG[n] * cb.Kcal) / 100;
-            d1p += (pG[n] * pr.P + cG[n] * cb.P) / 100;
-            d1c += (pG[n] * pr.C + cG[n] * cb.C) / 100;
-            d1f += (pG[n] * pr.F + cG[n] * cb.F) / 100;
-            picks.Add($"■ {meal}");
-            picks.Add($"   • {Portion(pr, pG[n])}");
-            picks.Add($"   • {Portion(cb, cG[n])}");
-            picks.Add($"   • {m.Veg[(n + offset) % m.Veg.Length]} (براحتك)");
+            dayKcal += (pG[n] * pr.Kcal + cG[n] * cb.Kcal) / 100;
+            dayP += (pG[n] * pr.P + cG[n] * cb.P) / 100;
+            dayC += (pG[n] * pr.C + cG[n] * cb.C) / 100;
+            dayF += (pG[n] * pr.F + cG[n] * cb.F) / 100;
+            lines.Add($"■ {meal}");
+            lines.Add($"   • {Portion(pr, pG[n])}");
+            lines.Add($"   • {Portion(cb, cG[n])}");
+            lines.Add($"   • {m.Veg[(n + offset) % m.Veg.Length]} (براحتك)");
             summary.Add($"{meal}: {Portion(pr, pG[n])} + {Portion(cb, cG[n])}");
         }
         // top up whatever fat the foods didn't reach. A gap of 3 g or less isn't worth
         // a separate line of oil, so trivial shortfalls are just left.
-        double missing = fat - d1f;
+        double missing = fat - dayF;
         // Any shortfall over 3 g gets its own oil line and is added to the day's fat and energy (9
         // kcal/g).
         if (missing > 3)
         {
-            d1f += missing; d1 += missing * 9;
+            dayF += missing; dayKcal += missing * 9;
             // About 13 g oil per tablespoon, never fewer than one, e.g. 20 g gives 2.
-            picks.Add($"■ دهون صحية على مدار اليوم: {m.F.Name} {missing:0} جم (حوالي {Math.Max(1, Math.Round(missing / 13)):0} معلقة كبيرة)");
+            lines.Add($"■ دهون صحية على مدار اليوم: {m.F.Name} {missing:0} جم (حوالي {Math.Max(1, Math.Round(missing / 13)):0} معلقة كبيرة)");
         }
-        return (picks, summary, d1, d1p, d1c, d1f);
+        return (lines, summary, dayKcal, dayP, dayC, dayF);
     }
 
     // Every food has a home measure (egg, slice, loaf, scoop, tin...) so a shortfall can
