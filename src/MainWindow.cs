@@ -91,7 +91,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             IsHitTestVisible = false,
             Child = new TextBlock
             {
-                Text = $"نسخة عرض — حد أقصى {90} مشترك • للنسخة الكاملة كلمنا",
+                Text = $"نسخة عرض — حد أقصى {Edition.MaxMembers} مشترك • للنسخة الكاملة كلمنا",
                 Foreground = Brushes.White, FontWeight = FontWeights.SemiBold
             }
         };

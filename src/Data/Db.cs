@@ -454,8 +454,7 @@ public static class Db
         cmd.CommandText = "SELECT COUNT(*) FROM Users";
         if (Convert.ToInt32(cmd.ExecuteScalar()) == 0)
         {
-            string seedPassword = "admin";
-            var (hash, salt) = HashPassword(seedPassword);
+            var (hash, salt) = HashPassword("admin");
             Exec(c, "INSERT INTO Users(Username,Hash,Salt,Role) VALUES('admin',$h,$s,'superadmin')", ("$h", hash), ("$s", salt));
         }
         // This keeps at least one superadmin: the oldest user with role admin is promoted. If no
