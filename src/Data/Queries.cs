@@ -1,6 +1,6 @@
 namespace ValtaLin.Data;
 
-// DTO-и за справки
+// صفوف التقارير
 public record DebtRow(long SubscriptionId, long MemberId, string Code, string Name, string Phone,
     string Type, DateTime End, decimal Price, decimal Paid)
 {
