@@ -46,8 +46,7 @@ public partial class DebtsPage : UserControl, IPage
     {
         if (Grid.SelectedItem is not DebtRow d) return;
         var msg = $"أهلاً كابتن {d.Name}\nبنفكرك إن متبقي عليك {d.Remaining:N0} جنيه من اشتراك {d.Type} في {Db.Setting("gymName", "VALTALIN")}.\nشكراً ليك.";
-        var ok = WhatsAppService.Open(d.Phone, msg, false);
-        if (!ok) Ui.Info("رقم الموبايل مش صحيح");
+        if (!WhatsAppService.Open(d.Phone, msg, false)) Ui.Info("رقم الموبايل مش صحيح");
     }
 
     private void Open_Click(object s, System.Windows.RoutedEventArgs e)
